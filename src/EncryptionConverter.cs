@@ -8,4 +8,9 @@ public class EncryptionConverter : ValueConverter<string, string>
     /// </summary>
     public static Func<string, string>? EncryptFunc { get; set; }
     public static Func<string, string>? DecryptFunc { get; set; }
+
+    public EncryptionConverter()
+        : base(v => EncryptFunc!(v), v => DecryptFunc!(v))
+    {
+    }
 } 

@@ -83,7 +83,7 @@ public interface IAppAssistant
     /// </summary>
     /// <param name="idCode"></param>
     /// <returns></returns>
-    Task<(DateTime? birthday, string errMessage)> GetDateOfBirthByIdCodeAsync(string? idCode);
+    Task<(DateTime? BirthDate, string? BirthDateString)> GetDateOfBirthByIdCodeAsync(string? idCode);
 
     /// <summary>
     /// 根据出生日期计算年龄(需在实现类中实现)

@@ -18,7 +18,6 @@ using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.ObjectMapping;
 using Microsoft.Extensions.Logging;
-using Volo.Abp.ObjectExtending;
  
  
 namespace Oblalix.Web.Foundation;
@@ -45,7 +44,7 @@ where TGetListOutputDto : IEntityDto<TKey>
     /// <summary>
     /// 通过LazyServiceProvider获取AppHelper
     /// </summary>
-    public IAppHelper AppHelper => LazyServiceProvider.LazyGetRequiredService<IAppHelper>();
+    public IAppAssistant AppHelper => LazyServiceProvider.LazyGetRequiredService<IAppAssistant>();
     /// <summary>
     /// 通过LazyServiceProvider获取FakeHelper
     /// </summary>

@@ -1,0 +1,8 @@
+namespace Oblalix.Web.Foundation;
+
+/// <summary>
+/// 假数据辅助
+/// </summary>
+public interface IFakeHelper
+{
+}
