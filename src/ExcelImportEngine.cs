@@ -176,8 +176,8 @@ namespace Oblalix.Web.Foundation
                 }
             }
 
-            // Identical (row, message) pairs are merged. From here on, errors.Count counts
-            // distinct messages, and a row with both a row-level and a batch message counts twice.
+            // Identical (row, message) pairs are merged. A row can still hold several messages, so
+            // failed rows are counted by distinct row number below.
             errors = DeduplicateErrors(errors);
 
             // 4. 回填「错误原因」并按配置处理校验失败
@@ -205,13 +205,13 @@ namespace Oblalix.Web.Foundation
                 var failureResult = new ImportResult
                 {
                     IsSuccessful = false,
-                    ResultsTips = BuildResultTips(options.DisplayName, 0, errors.Count),
-                    TotalErrorCount = errors.Count,
+                    ResultsTips = BuildResultTips(options.DisplayName, 0, errorMessageByRowNo.Count),
+                    TotalErrorCount = errorMessageByRowNo.Count,
                     FileByte = ExcelThemeNormalizer.Normalize(MyExcelHelper.Instance.AddErrorMessageForFailedRowsOnly(fileBytes, errorMessageByRowNo, options.HeadRowIndex))
                 };
                 // This Finished report is sent in both modes. In partial mode a second Finished
                 // report follows once the valid rows are saved.
-                options.Progress?.Report(new ExcelImportProgress(ExcelImportStage.Finished, rows.Count, rows.Count, 0, errors.Count, $"校验未通过：{errors.Count} 行存在问题"));
+                options.Progress?.Report(new ExcelImportProgress(ExcelImportStage.Finished, rows.Count, rows.Count, 0, errorMessageByRowNo.Count, $"校验未通过：{errorMessageByRowNo.Count} 行存在问题"));
 
                 if (options.ValidationFailurePolicy == ValidationFailurePolicy.RejectAll)
                 {
@@ -396,11 +396,11 @@ namespace Oblalix.Web.Foundation
                 var failureResult = new ImportResult
                 {
                     IsSuccessful = false,
-                    ResultsTips = BuildResultTips(options.DisplayName, 0, errors.Count),
-                    TotalErrorCount = errors.Count,
+                    ResultsTips = BuildResultTips(options.DisplayName, 0, errorMessageByRowNo.Count),
+                    TotalErrorCount = errorMessageByRowNo.Count,
                     FileByte = ExcelThemeNormalizer.Normalize(MyExcelHelper.Instance.AddErrorMessageForFailedRowsOnly(fileBytes, errorMessageByRowNo, options.HeadRowIndex))
                 };
-                options.Progress?.Report(new ExcelImportProgress(ExcelImportStage.Finished, fileRows.Count, fileRows.Count, 0, errors.Count, $"校验未通过：{errors.Count} 行存在问题"));
+                options.Progress?.Report(new ExcelImportProgress(ExcelImportStage.Finished, fileRows.Count, fileRows.Count, 0, errorMessageByRowNo.Count, $"校验未通过：{errorMessageByRowNo.Count} 行存在问题"));
 
                 if (options.ValidationFailurePolicy == ValidationFailurePolicy.RejectAll)
                 {

@@ -41,8 +41,8 @@ public class ExcelImportFileReader : IExcelImportFileReader, ITransientDependenc
 
     public virtual async Task<byte[]> ReadAsBytesAsync(string key, CancellationToken cancellationToken = default)
     {
-        // Blank keys are rejected before any HTTP request is made.
-        if (string.IsNullOrWhiteSpace(key))
+        // Blank keys, and keys that are only a dot segment, are rejected before any HTTP request is made.
+        if (string.IsNullOrWhiteSpace(key) || key.Trim().TrimStart('/') is "." or "..")
         {
             throw new UserFriendlyException("导入文件不存在，请重新上传");
         }
@@ -56,7 +56,8 @@ public class ExcelImportFileReader : IExcelImportFileReader, ITransientDependenc
                 "（如 https://api.media.example/api/media-service 或 http://localhost:10110）");
         }
 
-        var requestUrl = apiBaseUrl.TrimEnd('/') + "/file/get/" + key.Trim().TrimStart('/');
+        // key 作为一个路径段转义，不能改变请求路径或带出查询串
+        var requestUrl = apiBaseUrl.TrimEnd('/') + "/file/get/" + Uri.EscapeDataString(key.Trim().TrimStart('/'));
 
         var client = HttpClientFactory.CreateClient(HttpClientName);
         using var response = await client.GetAsync(requestUrl, cancellationToken);

@@ -118,10 +118,9 @@ public class JingExcelHelper<TItem> where TItem : class, new()
         for (var columnIndex = 0; columnIndex < headRow.LastCellNum; columnIndex++)  // LastCellNum 是从1开始的
         {
             var cell = headRow.GetCell(columnIndex);
-            if (cell != null && !string.IsNullOrWhiteSpace(cell.StringCellValue))
+            var cellName = cell == null ? null : GetCellValue(cell)?.ToString()?.Trim();
+            if (!string.IsNullOrWhiteSpace(cellName))
             {
-                var cellName = cell.StringCellValue.Trim();
-
                 if (columnDict.TryGetValue(cellName, out var setProperty))
                 {
                     headIndexDict[columnIndex] = setProperty;
@@ -181,7 +180,8 @@ public class JingExcelHelper<TItem> where TItem : class, new()
                     return;
                 }
 
-                var value = Convert.ChangeType(cellValue, targetType);
+                // 日期单元格按数值存储，转 DateTime 时按日期读取
+                var value = targetType == typeof(DateTime) && cellValue is double ? cell.DateCellValue : Convert.ChangeType(cellValue, targetType);
                 propertyInfo.SetValue(item, value);
             }
             catch (Exception ex)

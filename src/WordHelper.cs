@@ -9,7 +9,8 @@ using Volo.Abp.DistributedLocking;
 namespace Oblalix.Web.Foundation;
 
 /// <summary>
-/// A singleton with no per-call state, so concurrent calls write into the same output folder.
+/// A singleton with no per-call state. Concurrent calls write into the same output folder, so they
+/// run one at a time under the distributed lock.
 /// </summary>
 public class WordHelper : IWordHelper, ISingletonDependency
 {
@@ -27,6 +28,9 @@ public class WordHelper : IWordHelper, ISingletonDependency
     /// </summary>
     public async Task Batchgenerate<T>(IEnumerable<T> items)
     {
+        // 同名输出文件不能被两次调用同时写入：整批生成在锁内进行
+        await using var handle = await _distributedLock.TryAcquireAsync(nameof(WordHelper), Timeout.InfiniteTimeSpan);
+
         // ① 路径设置
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         // Both paths are under the desktop of the account running the process. File.Copy throws

@@ -263,7 +263,7 @@ public class FillDataToExcelHelper
             };
 
             //根据列头取出属性
-            var name = GetStandardHeadName(head.StringCellValue);
+            var name = GetStandardHeadName(head.CellType == CellType.Numeric ? head.NumericCellValue.ToString() : head.StringCellValue);
             if (propInfoDic.TryGetValue(name, out var prop))
             {
                 // A filter that returns true excludes the property. Unmatched or excluded columns
@@ -297,11 +297,11 @@ public class FillDataToExcelHelper
         foreach (var fillData in sheetFillDataInfo.FillDatas)
         {
             var targetRow = targetSheet.CreateRow(rowIndex);
-            // When a template row is given, each fill row takes its height and row style.
+            // When a template row is given, each fill row takes its height and row style (if it has one).
             if (srcRow != null)
             {
                 targetRow.Height = srcRow.Height;
-                targetRow.RowStyle = srcRow.RowStyle;
+                if (srcRow.RowStyle != null) targetRow.RowStyle = srcRow.RowStyle;
             }
 
             FillDataToRow(targetRow, colsArray, fillData);

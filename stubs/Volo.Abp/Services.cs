@@ -184,10 +184,32 @@ namespace Volo.Abp.DistributedLocking
 {
     public interface IAbpDistributedLock
     {
+        Task<IAbpDistributedLockHandle?> TryAcquireAsync(string name, TimeSpan timeout = default, CancellationToken cancellationToken = default);
     }
 
+    public interface IAbpDistributedLockHandle : IAsyncDisposable
+    {
+    }
+
+    /// <summary>进程内的锁：每个名称一个信号量，超时拿不到时返回 null。</summary>
     public class LocalAbpDistributedLock : IAbpDistributedLock, ISingletonDependency
     {
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> _semaphores = new();
+
+        public async Task<IAbpDistributedLockHandle?> TryAcquireAsync(string name, TimeSpan timeout = default, CancellationToken cancellationToken = default)
+        {
+            var semaphore = _semaphores.GetOrAdd(name, _ => new SemaphoreSlim(1, 1));
+            return await semaphore.WaitAsync(timeout, cancellationToken) ? new Handle(semaphore) : null;
+        }
+
+        private sealed class Handle(SemaphoreSlim semaphore) : IAbpDistributedLockHandle
+        {
+            public ValueTask DisposeAsync()
+            {
+                semaphore.Release();
+                return ValueTask.CompletedTask;
+            }
+        }
     }
 }
 

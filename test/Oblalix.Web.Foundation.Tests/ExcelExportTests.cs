@@ -2,6 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Data;
 using ClosedXML.Excel;
 using Microsoft.Extensions.DependencyInjection;
+using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Oblalix.Net.Core;
@@ -34,6 +35,7 @@ public class ExcelExportTests : IDisposable
         public int? Count { get; set; }
         public decimal Score { get; set; }
         public string? Name { get; set; }
+        public Kind? Maybe { get; set; }
     }
 
     private const string L = "选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项选项";
@@ -178,7 +180,7 @@ public class ExcelExportTests : IDisposable
         first.Cell(1, 1).Value = "Name";
         first.Cell(2, 1).Value = "首表";
         var ws = wb.AddWorksheet("Data");
-        string[] headers = ["Id", "Ref", "Kind", "Age", "Count", "Score", "Name"];
+        string[] headers = ["Id", "Ref", "Kind", "Age", "Count", "Score", "Name", "Maybe"];
         for (var c = 0; c < headers.Length; c++)
         {
             ws.Cell(1, c + 1).Value = headers[c];
@@ -188,7 +190,7 @@ public class ExcelExportTests : IDisposable
         var id = new Guid("6f9619ff-8b86-d011-b42d-00c04fc964ff");
         XLCellValue[][] rows =
         [
-            [id.ToString(), id.ToString(), "Beta", 30, 7, 1.5, "张三"],
+            [id.ToString(), id.ToString(), "Beta", 30, 7, 1.5, "张三", "Beta"],
             [id.ToString(), "not-a-guid", "Alpha", 31, Blank.Value, 2, Blank.Value]
         ];
         for (var r = 0; r < rows.Length; r++)
@@ -212,9 +214,12 @@ public class ExcelExportTests : IDisposable
             (list[0].Id, list[0].Ref, list[0].Kind, list[0].Age, list[0].Count, list[0].Score, list[0].Name));
         Assert.Equal((id, (Guid?)null, Kind.Alpha, 31, (int?)null, 2m, (string?)null),
             (list[1].Id, list[1].Ref, list[1].Kind, list[1].Age, list[1].Count, list[1].Score, list[1].Name));
+        Assert.Equal([Kind.Beta, null], list.Select(x => x.Maybe));
 
         var first = await XmlExcelHelper.Instance.ExcelToDataTableAsync(path, "", isSecondRowDescription: false);
         Assert.Equal("首表", Assert.Single(first.Rows.Cast<DataRow>())["Name"]);
+        var noHeader = await XmlExcelHelper.Instance.ExcelToDataTableAsync(path, "", false, false);
+        Assert.Equal(["Name", "首表"], noHeader.Rows.Cast<DataRow>().Select(r => r[0]));
     }
 
     [Fact]
@@ -302,9 +307,9 @@ public class ExcelExportTests : IDisposable
         Assert.Throws<ArgumentException>(() => XmlExcelHelper.Instance.ReadExcel([]));
     }
 
-    private static (byte[] Bytes, short Style) MakeFillTemplate()
+    private static (byte[] Bytes, short Style) MakeFillTemplate(bool xls = false)
     {
-        var wb = new XSSFWorkbook();
+        IWorkbook wb = xls ? new HSSFWorkbook() : new XSSFWorkbook();
         var style = wb.CreateCellStyle();
         style.FillForegroundColor = IndexedColors.Yellow.Index;
         style.FillPattern = FillPattern.SolidForeground;
@@ -314,7 +319,7 @@ public class ExcelExportTests : IDisposable
             var head = sheet.CreateRow(0);
             head.CreateCell(0).SetCellValue("姓名");
             head.CreateCell(1).SetCellValue("年 龄");
-            head.CreateCell(2).SetCellValue("备注");
+            head.CreateCell(2).SetCellValue(2024);
             var src = sheet.CreateRow(1);
             src.HeightInPoints = 30;
             for (var c = 0; c < 3; c++) src.CreateCell(c).CellStyle = style;
@@ -332,15 +337,17 @@ public class ExcelExportTests : IDisposable
     private static string Cells(ISheet sheet, int row) =>
         string.Join("|", Enumerable.Range(0, 3).Select(c => sheet.GetRow(row)?.GetCell(c)?.ToString() ?? ""));
 
-    [Fact]
-    public async Task FillAsync_fills_named_sheets_with_style_row_and_filter()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task FillAsync_fills_named_sheets_with_style_row_and_filter(bool xls)
     {
-        var (bytes, style) = MakeFillTemplate();
+        var (bytes, style) = MakeFillTemplate(xls);
         await using var output = await FillDataToExcelHelper.FillAsync(new MemoryStream(bytes),
             new Fill { SheetName = "A", HeadRowIndex = 0, SrcRowIndex = 1, StartRowIndex = 2, FillDatas = People },
             new Fill { SheetName = "B", HeadRowIndex = 0, SrcRowIndex = 1, StartRowIndex = 2, FillDatas = People[..1], PropertyFilter = p => p.Name == "Age" });
 
-        var wb = new XSSFWorkbook(output);
+        var wb = WorkbookFactory.Create(output);
         var a = wb.GetSheet("A");
         Assert.Equal(["张三|30|", "李四|31|", "合计||"], new[] { 2, 3, 4 }.Select(r => Cells(a, r)));
         Assert.All(a.GetRow(3).Cells, c => Assert.Equal(style, c.CellStyle.Index));

@@ -31,6 +31,8 @@ public class ExcelImportTests
         public int? Count { get; set; }
 
         public double Price { get; set; }
+
+        public DateTime? Date { get; set; }
     }
 
     private sealed class Recorder<T> : List<T>, IProgress<T>
@@ -224,11 +226,11 @@ public class ExcelImportTests
     [Fact]
     public void JingExcelHelper_maps_rows_by_display_or_property_name()
     {
-        var bytes = Xlsx(["名称", "Count", "Price", "无关"], ["a", 1, 2, "z"], ["  ", null, null, null], ["b", null, 3, null]);
+        var bytes = Xlsx(["名称", "Count", "Price", "无关", 2024, "Date"], ["a", 1, 2, "z", 1, new DateTime(2024, 1, 2)], ["  ", null, null, null], ["b", null, 3, null]);
 
         var items = JingExcelHelper<Item>.Instance.GetItemsWithRowNo(bytes);
 
-        Assert.Equal(["2:a:1:2", "4:b::3"], items.Select(x => $"{x.RowNo}:{x.Item.Name}:{x.Item.Count}:{x.Item.Price}"));
+        Assert.Equal(["2:a:1:2:2024-01-02", "4:b::3:"], items.Select(x => $"{x.RowNo}:{x.Item.Name}:{x.Item.Count}:{x.Item.Price}:{x.Item.Date:yyyy-MM-dd}"));
         Assert.Equal(["a", "b"], JingExcelHelper<Item>.Instance.GetItems(bytes).Select(x => x.Name));
     }
 

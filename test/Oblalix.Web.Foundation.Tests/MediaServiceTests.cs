@@ -22,14 +22,14 @@ public class MediaServiceTests : IDisposable
         _ = Task.Run(ServeAsync);
     }
 
-    /// <summary>回环上的媒体服务：/file/get/a.xlsx 有内容，/file/get/empty 为空，其余 404。</summary>
+    /// <summary>回环上的媒体服务：/file/get/a.xlsx 与 /file/get/a#1.xlsx 有内容，/file/get/empty 为空，其余 404。</summary>
     private async Task ServeAsync()
     {
         while (_listener.IsListening)
         {
             var context = await _listener.GetContextAsync();
-            var path = context.Request.Url!.AbsolutePath;
-            var body = path == "/file/get/a.xlsx" ? Content : path == "/file/get/empty" ? [] : null;
+            var path = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath);
+            var body = path is "/file/get/a.xlsx" or "/file/get/a#1.xlsx" ? Content : path == "/file/get/empty" ? [] : null;
             context.Response.StatusCode = body == null ? 404 : 200;
             await context.Response.OutputStream.WriteAsync(body ?? []);
             context.Response.Close();
@@ -49,6 +49,7 @@ public class MediaServiceTests : IDisposable
     {
         Assert.Equal(Content, await ReadAsync("a.xlsx"));
         Assert.Equal(Content, await ReadAsync("a.xlsx", "RemoteServices:MediaService:BaseUrl"));
+        Assert.Equal(Content, await ReadAsync("a#1.xlsx"));
     }
 
     [Theory]

@@ -333,6 +333,9 @@ public class XmlExcelHelper
                     foreach (var cell in rows[0].Cells()) dataTable.Columns.Add(cell.GetString());
                     startDataRow++;
                 }
+                else
+                    // 没有列头时按已用区域的列数建列（Column1、Column2……）
+                    for (var c = 0; c < usedRange.ColumnCount(); c++) dataTable.Columns.Add();
 
                 // Skip the second row if it's a description
                 if (isSecondRowDescription) startDataRow++;
@@ -555,6 +558,7 @@ public class XmlExcelHelper
 
                 // ChangeType uses the current culture. A double converted to an integer type is
                 // rounded, not truncated.
+                if (underlyingType!.IsEnum) return Enum.Parse(underlyingType, value.ToString()!); // 可空枚举同样按字符串解析
                 return Convert.ChangeType(value, underlyingType); // 转换为基础类型
             }
 
