@@ -118,7 +118,7 @@ public class JingExcelHelper<TItem> where TItem : class, new()
         for (var columnIndex = 0; columnIndex < headRow.LastCellNum; columnIndex++)  // LastCellNum 是从1开始的
         {
             var cell = headRow.GetCell(columnIndex);
-            var cellName = cell == null ? null : GetCellValue(cell)?.ToString()?.Trim();
+            var cellName = cell == null ? null : GetCellValue(cell)?.ToString();
             if (!string.IsNullOrWhiteSpace(cellName))
             {
                 if (columnDict.TryGetValue(cellName, out var setProperty))
