@@ -391,7 +391,7 @@ public class XmlExcelHelper
             .Select(p => new
             {
                 Property = p,
-                ExportAttr = (ExportAttribute)Attribute.GetCustomAttribute(p, typeof(ExportAttribute))!
+                ExportAttr = p.GetCustomAttribute<ExportAttribute>()
             })
             .Where(x => x.ExportAttr != null &&
                         (!exportNumber.HasValue ||
@@ -418,8 +418,7 @@ public class XmlExcelHelper
             if (p.CustomAttributes.Any(x => x.AttributeType == typeof(DisplayAttribute)))
             {
                 //将列描述(ColumnName)重命名
-                var attribute =
-                    (DisplayAttribute?)Attribute.GetCustomAttribute(p, typeof(DisplayAttribute)); // 获取 DisplayAttribute
+                var attribute = p.GetCustomAttribute<DisplayAttribute>(); // 获取 DisplayAttribute
                 // Only the caption takes the display name. ColumnName stays the property name, so
                 // ConvertDataTableToDtoList can map the columns back.
                 columnCaption = attribute?.Name ?? columnName;
@@ -431,12 +430,12 @@ public class XmlExcelHelper
         }
 
         //向表中写入数据
-        foreach (var list in collection)
+        foreach (var item in collection)
         {
             var dr = table.NewRow();
             foreach (var p in properties)
             {
-                var tempValue = p.GetValue(list); // 获取属性值
+                var tempValue = p.GetValue(item); // 获取属性值
                 // Columns were added from this same property list, so this holds for every
                 // exported property.
                 if (table.Columns.Contains(p.Name)) // 确保表中列名和 dto 的列名相一致，因为我们开头添加列名是通过属性名来设置
@@ -448,12 +447,12 @@ public class XmlExcelHelper
                     else if (tempValue is string tempStr && tempStr == "--")
                         // 如果属性值是占位符 "--" 的话则修改为空值，不然导入会报错
                         dr[p.Name] = DBNull.Value;
-                    else if (tempValue is DateOnly)
+                    else if (tempValue is DateOnly tempDateOnly)
                         //如果属性值是时间类型的话则格式化时间类型，不然导入的时候数据库会报错（因为带有小数点，被识别为字符串，导致报错）
-                        dr[p.Name] = ((DateOnly)tempValue).ToString("yyyy-MM-dd");
-                    else if (tempValue is DateTime)
+                        dr[p.Name] = tempDateOnly.ToString("yyyy-MM-dd");
+                    else if (tempValue is DateTime tempDateTime)
                         //如果属性值是时间类型的话则格式化时间类型，不然导入的时候数据库会报错（因为带有小数点，被识别为字符串，导致报错）
-                        dr[p.Name] = ((DateTime)tempValue).ToString("yyyy-MM-dd HH:mm:ss");
+                        dr[p.Name] = tempDateTime.ToString("yyyy-MM-dd HH:mm:ss");
                     else
                         // 否则属性值直接写入表中
                         dr[p.Name] = tempValue ?? DBNull.Value;
@@ -578,7 +577,7 @@ public class XmlExcelHelper
     {
         // Captions are written instead of column names, so the header shows display names where
         // the table sets them.
-        return (await Instance.DataTableToExcelAsync("MemoryStream", dataTable, "Sheet1", false, true)).ToArray();
+        return (await DataTableToExcelAsync("MemoryStream", dataTable, "Sheet1", false, true)).ToArray();
     }
 
     /// <summary>
