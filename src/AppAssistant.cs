@@ -61,8 +61,7 @@ public class AppAssistant : IAppAssistant, ITransientDependency
     {
         var dataTable = XmlExcelHelper.Instance.ListToDataTable<T>(collection, exportNumber, featureStates);
         var stream = await XmlExcelHelper.Instance.DataTableToExcelAsync("MemoryStream", dataTable, "Sheet1", false, true, mergeHeaders, bigTitle);
-        var content = stream.ToArray();
-        return content;
+        return stream.ToArray();
     }
 
     /// <summary>
@@ -82,10 +81,9 @@ public class AppAssistant : IAppAssistant, ITransientDependency
             throw new UserFriendlyException("Settings:FileSavePath 未配置");
         }
 
-        var folder = "ExportTemplate";
         // Gives <FileSavePath>/ExportTemplate/<templateName>. With the default empty templateName,
         // the result is the folder path itself.
-        var fullPath = Path.Combine(baseDir, folder ?? string.Empty, templateName);
+        var fullPath = Path.Combine(baseDir, "ExportTemplate", templateName);
         var stream = await XmlExcelHelper.Instance.DataTableToExcelTemplateAsync("MemoryStream", dataTable, "Sheet1", fullPath, row, column);
         return stream.ToArray();
     }

@@ -131,7 +131,5 @@ public class WordHelper : IWordHelper, ISingletonDependency
 
             index++;
         }
-
-        await Task.CompletedTask;
     }
 }

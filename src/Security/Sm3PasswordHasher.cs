@@ -76,7 +76,6 @@ public class Sm3PasswordHasher<TUser> : IPasswordHasher<TUser> where TUser : cla
 
         // 格式：$pbkdf2-sm3$v=1$i=100000$<base64-salt>$<base64-hash>
         // 前置空段保证以 '$' 开头
-        const char sep = Separator;
         // With defaults, a 16-byte salt is 22 Base64 characters (24 minus "==") and a 32-byte hash
         // is 43 (44 minus "="), giving "$pbkdf2-sm3$v=1$i=100000$<22>$<43>".
         var components = new[]
@@ -89,7 +88,7 @@ public class Sm3PasswordHasher<TUser> : IPasswordHasher<TUser> where TUser : cla
             ToBase64NoPadding(hash)
         };
 
-        return string.Join(sep, components);
+        return string.Join(Separator, components);
     }
 
     /// <summary>
